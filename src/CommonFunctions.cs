@@ -102,6 +102,15 @@ namespace WELVINOR
     }
 
     /// <summary>
+    /// The kinds of device that MainWindow's venderID holds; -1 means none was found.
+    /// </summary>
+    enum FlashDetails
+    {
+        OEM,
+        I2load
+    }
+
+    /// <summary>
     /// Static cdecl P/Invoke declarations into the native flashing library; methods taking byte[]
     /// expect a buffer that the caller allocates and the library fills.
     /// </summary>
@@ -118,7 +127,7 @@ namespace WELVINOR
         public static extern int GetVenderID();
 
         [DllImport("OEM_Library.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern bool OEM_GetASUSDevice(int checktype, int device);
+        public static extern bool OEM_GetBRIVERIADevice(int checktype, int device);
 
         [DllImport("OEM_Library.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool TestMode(int checktype);
