@@ -125,10 +125,6 @@ namespace WELVINOR
             Directory.CreateDirectory(logpath);
             File.Create(logpath + logname).Close();
 
-            worker.DoWork += Worker_OnDoWork;
-            worker.RunWorkerCompleted += Worker_OnRunWorkerCompleted;
-            Loaded += Window_Loaded;
-
             if (common.readversionini("Aging mode", exepath + @"info.ini").Substring(0, 1) == "1")
             {
                 AgingMode = true;
