@@ -63,6 +63,7 @@ namespace WELVINOR
         Thread updatethread;
         Thread startservciethread;
         Thread barthread;
+        readonly object logLock = new object();
 
         int venderID = -1;
         int ResetCount = 0;
@@ -342,7 +343,7 @@ namespace WELVINOR
             while (ResetCount < 5 && InitialSuccess == false)
             {
                 Task<bool> task_GetBriveriaDevice = Task.Run(() => Flash.OEM_GetBRIVERIADevice(20, device_pid));
-                Writelog(logpath + logname, "[Initialize] task_GetBriveriaDevice.Result:" + task_GetBriveriaDevice.Result.ToString());
+                Writelog(logpath + logname, "[Initialize] task_GetBriveriaDevice.Status:" + task_GetBriveriaDevice.Status.ToString());
 
                 if (task_GetBriveriaDevice.Wait(TimeSpan.FromSeconds(20)))
                 {
@@ -444,7 +445,7 @@ namespace WELVINOR
                     {
                         for (int i = 5; i > 0; i--)
                         {
-                            if (fwverion[0] == 'F' || fwverion[1] == 'G' || fwverion[2] == 'A')
+                            if (fwverion.Length > 2 && (fwverion[0] == 'F' || fwverion[1] == 'G' || fwverion[2] == 'A'))
                             {
                                 break;
                             }
@@ -476,8 +477,6 @@ namespace WELVINOR
                                 fwverion = Encoding.ASCII.GetString(buf);
                                 fwverion = fwverion.Replace("\0", String.Empty);
                             }
-
-                            return;
                         }
                     }
 
@@ -583,7 +582,7 @@ namespace WELVINOR
 
                     writefw_status("3");
                     delete_fw_file();
-                    switchPage(Page1, Page2);      //fail
+                    Dispatcher.Invoke(() => switchPage(Page1, Page2));      //fail
                     Writelog(logpath + logname, "swithchPage2");
                     return;
                 }
@@ -1083,7 +1082,7 @@ namespace WELVINOR
                     Writelog(logpath + logname, "Flash Fail");
                     writefw_status("5");
                     delete_fw_file();
-                    switchPage(Page1, Page2);      //fail
+                    Dispatcher.Invoke(() => switchPage(Page1, Page2));      //fail
                     Writelog(logpath + logname, "swithchPage");
                     return;
 
@@ -1117,7 +1116,7 @@ namespace WELVINOR
     
             Writelog(logpath + logname, "[Aging Mode]Auto Press CancelAsyncButton");
 
-            ((IInvokeProvider)new ButtonAutomationPeer(CancelAsync).GetPattern(PatternInterface.Invoke)).Invoke();
+            Dispatcher.Invoke(() => ((IInvokeProvider)new ButtonAutomationPeer(CancelAsync).GetPattern(PatternInterface.Invoke)).Invoke());
 
             Writelog(logpath + logname, "Button click");
 
@@ -1228,13 +1227,16 @@ namespace WELVINOR
 
         public void Writelog(string path, string logcontent)
         {
-            FileStream fs = new FileStream(path, FileMode.Append);
-            StreamWriter sw = new StreamWriter(fs);
-            sw.Write(logcontent);
-            sw.Write(Environment.NewLine);
-            sw.Flush();
-            sw.Close();
-            fs.Close();
+            lock (logLock)
+            {
+                using (FileStream fs = new FileStream(path, FileMode.Append))
+                using (StreamWriter sw = new StreamWriter(fs))
+                {
+                    sw.Write(logcontent);
+                    sw.Write(Environment.NewLine);
+                    sw.Flush();
+                }
+            }
         }
 
         private string GetOSVer()
@@ -1425,7 +1427,7 @@ namespace WELVINOR
             string fwpath = exepath + @"fw" + "\\";
 
             string[] filePaths = Directory.GetFiles(fwpath);
-            Writelog(logpath + logname, "[Initial] fwfiles : " + filePaths);
+            Writelog(logpath + logname, "[Initial] fwfiles : " + string.Join(", ", filePaths));
 
             string fwfile_version_num = "";
             string current_version_num = "";
@@ -1681,6 +1683,7 @@ namespace WELVINOR
 
             if (fr_version.Length == 0)
             {
+                Root.Close();
                 return;
             }
             else
