@@ -171,16 +171,22 @@ namespace WELVINOR
         public int battery()
         {
             int power = -1;
-            System.Management.ManagementObjectSearcher scope = new System.Management.ManagementObjectSearcher(@"Select * FROM Win32_Battery");
-            int estimatedACRemine;
-            foreach (System.Management.ManagementObject wmi in scope.Get())
+            using (System.Management.ManagementObjectSearcher scope = new System.Management.ManagementObjectSearcher(@"Select * FROM Win32_Battery"))
+            using (System.Management.ManagementObjectCollection batteries = scope.Get())
             {
-                foreach (System.Management.PropertyData pd in wmi.Properties)
+                int estimatedACRemine;
+                foreach (System.Management.ManagementObject wmi in batteries)
                 {
-                    if (string.Format("{0}", pd.Name) == "EstimatedChargeRemaining")
+                    using (wmi)
                     {
-                        System.Console.WriteLine("estimate power");
-                        if (int.TryParse(pd.Value.ToString(), out estimatedACRemine)) power = estimatedACRemine;
+                        foreach (System.Management.PropertyData pd in wmi.Properties)
+                        {
+                            if (string.Format("{0}", pd.Name) == "EstimatedChargeRemaining")
+                            {
+                                System.Console.WriteLine("estimate power");
+                                if (int.TryParse(pd.Value.ToString(), out estimatedACRemine)) power = estimatedACRemine;
+                            }
+                        }
                     }
                 }
             }

@@ -281,7 +281,7 @@ namespace WELVINOR
 					if (led.Attribute("key").Value == device.id)
 					{
 						device.color = int.Parse(led.Element("color").Value);
-						device.hue = float.Parse(led.Element("hue").Value);
+						device.hue = Convert.ToDouble(led.Element("hue").Value);
 						device.saturation = Convert.ToDouble(led.Element("saturation").Value);
 						device.lightness = Convert.ToDouble(led.Element("lightness").Value);
 						device.hue2 = Convert.ToDouble(led.Element("hue2").Value);
