@@ -148,9 +148,9 @@ namespace WELVINOR
 		/// </summary>
 		public int Power = 1;
 
-		public List<ServiceHelper.DeviceDetail> DevList;
+		public List<DeviceDetail> DevList;
 
-		public List<ServiceHelper.SyncInfo> SyncList;
+		public List<SyncInfo> SyncList;
 
 		private ServiceMediator ctrl;
 
@@ -182,11 +182,11 @@ namespace WELVINOR
 		{
 			if (this.DevList == null)
 			{
-				this.DevList = new List<ServiceHelper.DeviceDetail>();
+				this.DevList = new List<DeviceDetail>();
 			}
 			if (this.SyncList == null)
 			{
-				this.SyncList = new List<ServiceHelper.SyncInfo>();
+				this.SyncList = new List<SyncInfo>();
 			}
 			if (this.ctrl == null)
 			{
@@ -226,7 +226,7 @@ namespace WELVINOR
 			// below a Group device are included.
 			foreach (XElement led in groupDevices.Descendants("led"))
 			{
-				this.DevList.Add(new ServiceHelper.DeviceDetail
+				this.DevList.Add(new DeviceDetail
 				{
 					name = led.Element("locationname").Value,
 					id = led.Attribute("key").Value
@@ -256,14 +256,14 @@ namespace WELVINOR
 			this.SyncList.Clear();
 			// Convert.ToInt16 parses the element text, so "2" gives order 2 and non-numeric text
 			// throws FormatException.
-			this.SyncList = root.Descendants("connecteddevice").Select((XElement node) => new ServiceHelper.SyncInfo
+			this.SyncList = root.Descendants("connecteddevice").Select(node => new SyncInfo
 			{
 				name = (string)node.Attribute("key"),
 				order = Convert.ToInt16(node.Value)
-			}).ToList<ServiceHelper.SyncInfo>();
+			}).ToList();
 			foreach (XElement ingroupDevice in root.Descendants("ingroupdevice"))
 			{
-				foreach (ServiceHelper.SyncInfo syncInfo in this.SyncList)
+				foreach (SyncInfo syncInfo in this.SyncList)
 				{
 					if (syncInfo.name == (string)ingroupDevice.Attribute("key"))
 					{
@@ -273,10 +273,10 @@ namespace WELVINOR
 			}
 			// First throws InvalidOperationException if no device element has key "Group".
 			foreach (XElement led in root.Descendants("device")
-				.First((XElement c) => (string)c.Attribute("key") == "Group")
+				.First(c => (string)c.Attribute("key") == "Group")
 				.Descendants("led"))
 			{
-				foreach (ServiceHelper.DeviceDetail device in this.DevList)
+				foreach (DeviceDetail device in this.DevList)
 				{
 					if (led.Attribute("key").Value == device.id)
 					{
@@ -338,12 +338,12 @@ namespace WELVINOR
 			int order = 0;
 			pathOrder.Add(new XElement("order", new object[]
 			{
-				new XAttribute("key", "AacDevice"),
+				new XAttribute("key", this.HostName),
 				0
 			}));
-			foreach (ServiceHelper.SyncInfo syncInfo in this.SyncList)
+			foreach (SyncInfo syncInfo in this.SyncList)
 			{
-				if (syncInfo.name != "AacDevice")
+				if (syncInfo.name != this.HostName)
 				{
 					order++;
 					pathOrder.Add(new XElement("order", new object[]
@@ -374,7 +374,7 @@ namespace WELVINOR
 				break;
 			}
 			// LEDs are appended after the mode-specific elements, so they come last inside mode.
-			foreach (ServiceHelper.DeviceDetail device in this.DevList)
+			foreach (DeviceDetail device in this.DevList)
 			{
 				XElement ledElement = new XElement("led", new object[]
 				{
@@ -416,7 +416,7 @@ namespace WELVINOR
 				new XElement("devicelist")
 			});
 			XElement deviceList = root.Element("devicelist");
-			foreach (ServiceHelper.SyncInfo syncInfo in this.SyncList)
+			foreach (SyncInfo syncInfo in this.SyncList)
 			{
 				XElement deviceElement = new XElement("device", new object[]
 				{
@@ -460,7 +460,7 @@ namespace WELVINOR
 		/// </summary>
 		public void SyncSwitch(bool isSync)
 		{
-			foreach (ServiceHelper.SyncInfo syncInfo in this.SyncList)
+			foreach (SyncInfo syncInfo in this.SyncList)
 			{
 				if (!isSync)
 				{
