@@ -54,12 +54,12 @@ namespace WELVINOR
         /// reading the file. Names must match exactly, including case and spacing, such as "Verdor"
         /// or "SKU name".
         /// </summary>
-        public string readversionini(string sectionName, string inipath)
+        public string readversionini(string settingName, string inipath)
         {
             // A capacity of 255 matches the size passed to every read, which limits values to 254
             // characters.
             StringBuilder str = new StringBuilder(255);
-            switch (sectionName)
+            switch (settingName)
             {
                 case "Version":
                     GetProfile("ROGKBFWUpdate", "Version", "0", str, 255, inipath);
@@ -171,20 +171,20 @@ namespace WELVINOR
         public int battery()
         {
             int power = -1;
-            using (System.Management.ManagementObjectSearcher scope = new System.Management.ManagementObjectSearcher(@"Select * FROM Win32_Battery"))
-            using (System.Management.ManagementObjectCollection batteries = scope.Get())
+            using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher(@"Select * FROM Win32_Battery"))
+            using (System.Management.ManagementObjectCollection batteries = searcher.Get())
             {
-                int estimatedACRemine;
+                int chargeRemaining;
                 foreach (System.Management.ManagementObject wmi in batteries)
                 {
                     using (wmi)
                     {
                         foreach (System.Management.PropertyData pd in wmi.Properties)
                         {
-                            if (string.Format("{0}", pd.Name) == "EstimatedChargeRemaining")
+                            if (pd.Name == "EstimatedChargeRemaining")
                             {
                                 System.Console.WriteLine("estimate power");
-                                if (int.TryParse(pd.Value.ToString(), out estimatedACRemine)) power = estimatedACRemine;
+                                if (int.TryParse(pd.Value.ToString(), out chargeRemaining)) power = chargeRemaining;
                             }
                         }
                     }
