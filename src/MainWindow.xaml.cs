@@ -682,9 +682,9 @@ namespace WELVINOR
                         {
                             try
                             {
-                                byte[] fA_version = new byte[5];
-                                Flash.OEM_PreupdateStatus(fA_version);
-                                flashstatus = System.Text.Encoding.ASCII.GetString(fA_version);
+                                byte[] pstatus = new byte[5];
+                                Flash.OEM_PreupdateStatus(pstatus);
+                                flashstatus = System.Text.Encoding.ASCII.GetString(pstatus);
                                 flashstatus = flashstatus.Replace("\0", String.Empty);
                             }
                             catch (Exception)
@@ -1421,8 +1421,7 @@ namespace WELVINOR
 
         private string flashtask_binpath(int keyboardtype, string project, string currentversion)
         {
-            string result = "";
-            result = "No file found!!";
+            string result = "No file found!!";
 
             string fwpath = exepath + @"fw" + "\\";
 
@@ -1452,7 +1451,7 @@ namespace WELVINOR
 
                     for (int i = 0; i < filePaths.Length; i++)
                     {
-                        filePaths[i] = filePaths[i].Replace(exepath + @"fw" + "\\", "");
+                        filePaths[i] = filePaths[i].Replace(fwpath, "");
                         Writelog(logpath + logname, "[Initial] fwfiles[i] : " + filePaths[i]);
 
                         if (filePaths[i].ToUpper().Split('.', '1', '2', '3', '4', '5', '6', '7', '8', '9')[0] == "F0NK" || filePaths[i].ToUpper().Split('.', '0', '1', '2', '3', '4', '5', '6', '7', '8', '9')[0] == "FGA")
@@ -1541,8 +1540,7 @@ namespace WELVINOR
 
         private string FindFileforForceUpdate()
         {
-            string result = "";
-            result = "No file found!!";
+            string result = "No file found!!";
 
             string fwpath = exepath + @"fw" + "\\";
 
@@ -1550,7 +1548,7 @@ namespace WELVINOR
 
             for (int i = 0; i < filePaths.Length; i++)
             {
-                filePaths[i] = filePaths[i].Replace(exepath + @"fw" + "\\", "");
+                filePaths[i] = filePaths[i].Replace(fwpath, "");
 
                 if (filePaths[i].ToUpper().Split('.', '1', '2', '3', '4', '5', '6', '7', '8', '9')[0] == "F0NK" || filePaths[i].ToUpper().Split('.', '0', '1', '2', '3', '4', '5', '6', '7', '8', '9')[0] == "FGA")
                 {
