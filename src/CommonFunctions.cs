@@ -126,7 +126,7 @@ namespace WELVINOR
         [DllImport("OEM_Library.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern int GetVenderID();
 
-        [DllImport("OEM_Library.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("OEM_Library.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "OEM_GetASUSDevice")]
         public static extern bool OEM_GetBRIVERIADevice(int checktype, int device);
 
         [DllImport("OEM_Library.dll", CallingConvention = CallingConvention.Cdecl)]
