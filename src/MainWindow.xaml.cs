@@ -52,7 +52,6 @@ namespace WELVINOR
         }
 
 
-        Grid g;
         string exepath = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
         BackgroundWorker worker;
 
@@ -142,11 +141,10 @@ namespace WELVINOR
         private void switchPage(Grid preGrid, Grid nextGrid)
         {
             preGrid.Visibility = Visibility.Collapsed;
-            g = nextGrid;
-            Canvas.SetLeft(g, 0);
-            Canvas.SetTop(g, 0);
+            Canvas.SetLeft(nextGrid, 0);
+            Canvas.SetTop(nextGrid, 0);
             nextGrid.Visibility = Visibility.Visible;
-            g.BringIntoView();
+            nextGrid.BringIntoView();
         }
 
         private void CancelButton_Click(object sender, RoutedEventArgs e)
