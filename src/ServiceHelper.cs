@@ -307,28 +307,20 @@ namespace WELVINOR
 				this.SendSyncList();
 				this.SyncListChanged = false;
 			}
-			XElement root = new XElement("root", new object[]
-			{
+			XElement root = new XElement("root",
 				new XElement("header", header),
 				new XElement("version", this.version),
 				new XElement("funcid", funcid),
-				new XElement("device", new object[]
-				{
+				new XElement("device",
 					new XAttribute("key", "Group"),
 					new XElement("isenabled", this.Power),
-					new XElement("scene", new object[]
-					{
+					new XElement("scene",
 						new XElement("state", "S0"),
-						new XElement("mode", new object[]
-						{
+						new XElement("mode",
 							new XAttribute("key", mode),
 							new XElement("iscolorsynced", colorSynced),
 							new XElement("singlecolor", singleColor),
-							new XElement("effect_speed", this.effect_speed)
-						})
-					})
-				})
-			});
+							new XElement("effect_speed", this.effect_speed)))));
 			XElement modeElement = root.Element("device").Element("scene").Element("mode");
 			modeElement.Add(new XElement("effect_path_order"));
 			XElement pathOrder = modeElement.Element("effect_path_order");
@@ -336,21 +328,17 @@ namespace WELVINOR
 			// and Mouse 2. The host is never written twice, and unsynced devices still get an
 			// order.
 			int order = 0;
-			pathOrder.Add(new XElement("order", new object[]
-			{
+			pathOrder.Add(new XElement("order",
 				new XAttribute("key", this.HostName),
-				0
-			}));
+				0));
 			foreach (SyncInfo syncInfo in this.SyncList)
 			{
 				if (syncInfo.name != this.HostName)
 				{
 					order++;
-					pathOrder.Add(new XElement("order", new object[]
-					{
+					pathOrder.Add(new XElement("order",
 						new XAttribute("key", syncInfo.name),
-						order
-					}));
+						order));
 				}
 			}
 			// Only modes 8, 18 and 19 get extra elements; any other mode carries just the common
@@ -376,8 +364,7 @@ namespace WELVINOR
 			// LEDs are appended after the mode-specific elements, so they come last inside mode.
 			foreach (DeviceDetail device in this.DevList)
 			{
-				XElement ledElement = new XElement("led", new object[]
-				{
+				XElement ledElement = new XElement("led",
 					new XAttribute("key", device.id),
 					new XElement("color", device.color),
 					new XElement("hue", device.hue),
@@ -386,8 +373,7 @@ namespace WELVINOR
 					new XElement("speed", device.speed),
 					new XElement("direction", device.direction),
 					new XElement("hashue2", Convert.ToInt32(device.hashue2)),
-					new XElement("hue2", device.hue2)
-				});
+					new XElement("hue2", device.hue2));
 				modeElement.Add(ledElement);
 			}
 			string xml = root.ToString();
@@ -408,21 +394,17 @@ namespace WELVINOR
 		{
 			string header = "ASUS_AURA";
 			int funcid = 7;
-			XElement root = new XElement("root", new object[]
-			{
+			XElement root = new XElement("root",
 				new XElement("header", header),
 				new XElement("version", this.version),
 				new XElement("funcid", funcid),
-				new XElement("devicelist")
-			});
+				new XElement("devicelist"));
 			XElement deviceList = root.Element("devicelist");
 			foreach (SyncInfo syncInfo in this.SyncList)
 			{
-				XElement deviceElement = new XElement("device", new object[]
-				{
+				XElement deviceElement = new XElement("device",
 					new XAttribute("key", syncInfo.name),
-					new XElement("ingroup", Convert.ToInt32(syncInfo.synced))
-				});
+					new XElement("ingroup", Convert.ToInt32(syncInfo.synced)));
 				deviceList.Add(deviceElement);
 			}
 			string xml = root.ToString().Replace("<?xml version=\"1.0\" encoding=\"utf - 8\"?>", "");
